@@ -80,7 +80,7 @@ public static class ProvisioningProcess
             Progress("Setting the temporary PIN on the key...");
             // Passing no current PIN sets a first PIN; this path is reached only when the key
             // reports none.
-            device.SetPin(pin, pin: null);
+            device.SetPin(pin, currentPin: null);
             // Reported straight after the PIN is set, before the touch, so a failed enrolment can
             // still be retried with this PIN.
             pinSet?.Invoke(pin);
