@@ -80,6 +80,9 @@ public sealed class EndToEndTests : IDisposable
         var pin = credential.GetProperty("temporaryPin").GetString()!;
         Assert.Equal(pin, KeyPort.Read(key)["pin"]);
 
+        _orca.Send("reset");
+        _orca.WaitFor("\"hasPin\":true,\"pinKnown\":false");
+
         _orca.Send("log info Hello from Orca");
         tool.WaitFor("Hello from Orca");
 

@@ -10,6 +10,10 @@
  *    its full path the device path. Moving the file out pulls the key; moving it in inserts it.
  *  - A key's state is its file of name=value lines, read on each call and written back after each
  *    change. A file that is gone is never re-created; calls on it return FIDO_ERR_RX.
+ *    Fields and defaults: manufacturer, product, vendor and product_id (hex) for the list;
+ *    versions (U2F_V2 FIDO_2_0 FIDO_2_1), options (rk up authnrCfg), aaguid (32 hex), firmware
+ *    (hex), min_pin_length (4), pin (empty: none), retries (8), new_pin_required (0),
+ *    credentials (0 of 25) and touch_timeout (30 seconds).
  *  - A call that needs the user's presence waits until a file named "touch" appears in the port
  *    (touch $FIDO_STUB_PORT/touch), and deletes it.
  *
@@ -245,8 +249,6 @@ typedef struct {
 	const char *fmt;
 } fido_cred_t;
 
-static char *dup_or_empty(const char *s) { return strdup(s == NULL ? "" : s); }
-
 /* Splits a space separated list into a new array of strings. */
 static char **split(const char *list, size_t *count)
 {
@@ -342,8 +344,8 @@ int fido_dev_info_manifest(fido_dev_info_t *list, size_t ilen, size_t *olen)
 		fido_dev_info_t *di = &list[(*olen)++];
 		clear_info(di);
 		di->path = strdup(path);
-		di->manufacturer = dup_or_empty(get(&kf, "manufacturer", ""));
-		di->product = dup_or_empty(get(&kf, "product", ""));
+		di->manufacturer = strdup(get(&kf, "manufacturer", ""));
+		di->product = strdup(get(&kf, "product", ""));
 		di->vendor = (int16_t)strtol(get(&kf, "vendor", "0"), NULL, 16);
 		di->product_id = (int16_t)strtol(get(&kf, "product_id", "0"), NULL, 16);
 	}
