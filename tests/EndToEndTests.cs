@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using EvvoTra.Authenticators.Encoding;
 using Xunit;
 
 namespace EvvoTra.Tests;
@@ -74,7 +75,7 @@ public sealed class EndToEndTests : IDisposable
         Assert.True(enrolled.GetProperty("succeeded").GetBoolean());
         var credential = enrolled.GetProperty("data");
         var clientData = credential.GetProperty("clientDataJson").GetBytesFromBase64();
-        Assert.Equal(Convert.ToBase64String(challenge).TrimEnd('=').Replace('+', '-').Replace('/', '_'),
+        Assert.Equal(Base64Url.Encode(challenge),
             JsonDocument.Parse(clientData).RootElement.GetProperty("challenge").GetString());
         AssertPackedAttestationVerifies(credential.GetProperty("attestationObject").GetBytesFromBase64(), clientData);
         var pin = credential.GetProperty("temporaryPin").GetString()!;

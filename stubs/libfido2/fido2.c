@@ -271,12 +271,16 @@ static void free_strings(char ***array, size_t *count)
 	*count = 0;
 }
 
-static int hex_bytes(const char *hex, unsigned char *out, size_t len)
+/* The key's AAGUID into out; its length, 0 when the key has none. */
+static size_t aaguid(const keyfile_t *kf, unsigned char out[16])
 {
-	for (size_t i = 0; i < len; i++)
+	const char *hex = get(kf, "aaguid", "");
+	if (strlen(hex) != 32)
+		return 0;
+	for (size_t i = 0; i < 16; i++)
 		if (sscanf(hex + 2 * i, "%2hhx", &out[i]) != 1)
-			return -1;
-	return 0;
+			return 0;
+	return 16;
 }
 
 /* ---- library, device list -------------------------------------------------------------------- */
@@ -599,8 +603,7 @@ int fido_dev_get_cbor_info(fido_dev_t *dev, fido_cbor_info_t *ci)
 		ci->option_values[i] = strcmp(ci->option_names[i], "clientPin") != 0 || pin_set(&kf);
 	ci->extensions = split("credProtect hmac-secret", &ci->nextensions);
 	ci->transports = split("usb", &ci->ntransports);
-	const char *aaguid = get(&kf, "aaguid", "");
-	ci->aaguid_len = strlen(aaguid) == 32 && hex_bytes(aaguid, ci->aaguid, 16) == 0 ? 16 : 0;
+	ci->aaguid_len = aaguid(&kf, ci->aaguid);
 	ci->fwversion = strtoull(get(&kf, "firmware", "0"), NULL, 16);
 	ci->minpinlen = (uint64_t)get_int(&kf, "min_pin_length", 4);
 	ci->rk_remaining = MAX_RESIDENT - get_int(&kf, "credentials", 0);
@@ -742,8 +745,7 @@ static int make(fido_cred_t *cred, const keyfile_t *kf, bool uv)
 		return FIDO_ERR_INTERNAL;
 	cred->pubkey_len = 64;
 	cred->id_len = 32;
-	const char *aaguid = get(kf, "aaguid", "");
-	if (strlen(aaguid) != 32 || hex_bytes(aaguid, cred->aaguid, 16) != 0)
+	if (aaguid(kf, cred->aaguid) == 0)
 		memset(cred->aaguid, 0, 16);
 	cred->aaguid_len = 16;
 
