@@ -24,9 +24,9 @@ static class KeyPort
         ?? throw new InvalidOperationException("Run the tests with the README's command: it sets FIDO_STUB_PORT.");
 
     /// <summary>Empties the port.</summary>
-    public static void Clear(string? folder = null)
+    public static void Clear()
     {
-        foreach (var file in Directory.GetFiles(folder ?? Folder))
+        foreach (var file in Directory.GetFiles(Folder))
             File.Delete(file);
     }
 

@@ -20,7 +20,8 @@ var code = codeAt >= 0 && codeAt + 1 < args.Length
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning);
 builder.Services.AddSignalR();
-builder.Services.AddSingleton(new Pairing(code));
+var pairing = new Pairing(code);
+builder.Services.AddSingleton(pairing);
 var app = builder.Build();
 app.MapHub<ProvisioningHub>(ProvisioningHubClient.HubPath);
 await app.StartAsync();
@@ -29,7 +30,6 @@ var origin = new Uri(app.Urls.First());
 Console.WriteLine($"Pairing code: localhost:{origin.Port}/{code}");
 
 var hub = app.Services.GetRequiredService<IHubContext<ProvisioningHub>>();
-var pairing = app.Services.GetRequiredService<Pairing>();
 
 async Task Command(string line)
 {
