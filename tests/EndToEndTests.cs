@@ -88,7 +88,7 @@ public sealed class EndToEndTests : IDisposable
         tool.WaitFor("Hello from Orca");
 
         _orca.Send("cancel Done for today");
-        Assert.True(tool.Process.WaitForExit(15_000));
+        Assert.True(tool.WaitForExit());
         Assert.Contains(tool.Lines, l => l.Contains("Done for today"));
         Assert.Contains(tool.Lines, l => l.Contains("Credentials prepared: 1"));
         Assert.Contains(tool.Lines, l => l.Contains("never confirmed") && l.Contains(pin));
@@ -99,7 +99,7 @@ public sealed class EndToEndTests : IDisposable
     {
         using var tool = StartTool(_pairingCode[.._pairingCode.LastIndexOf('/')] + "/WRONG");
 
-        Assert.True(tool.Process.WaitForExit(15_000));
+        Assert.True(tool.WaitForExit());
         Assert.Contains(tool.Lines, l => l.Contains("provisioning_code_invalid"));
     }
 
@@ -160,6 +160,16 @@ public sealed class EndToEndTests : IDisposable
         }
 
         public void Send(string line) => Process.StandardInput.WriteLine(line);
+
+        /// <summary>Whether it ended within 15 seconds; its last lines are read before this returns.</summary>
+        public bool WaitForExit()
+        {
+            if (!Process.WaitForExit(15_000))
+                return false;
+            // Only the wait without a timeout waits for the redirected output to be read to its end.
+            Process.WaitForExit();
+            return true;
+        }
 
         /// <summary>The first line holding text, waited for up to a minute.</summary>
         public string WaitFor(string text)
