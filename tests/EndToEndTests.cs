@@ -95,6 +95,26 @@ public sealed class EndToEndTests : IDisposable
     }
 
     [Fact]
+    public void OrcasConfirmationClearsTheUnconfirmedCredential()
+    {
+        KeyPort.Insert("a", "", _port);
+        using var tool = StartTool(_pairingCode);
+        _orca.WaitFor("ReportKeyAttached ");
+
+        _orca.Send("enrol alice");
+        _orca.WaitFor("ReportProvisioningStep AwaitingTouch");
+        using (KeyPort.Touching(_port))
+            Assert.True(Json(_orca.WaitFor("enrol: ")).GetProperty("succeeded").GetBoolean());
+        _orca.Send("stored");
+        _orca.WaitFor("stored: sent");
+
+        _orca.Send("cancel Done");
+        Assert.True(tool.WaitForExit());
+        Assert.Contains(tool.Lines, l => l.Contains("Credentials prepared: 1"));
+        Assert.DoesNotContain(tool.Lines, l => l.Contains("never confirmed"));
+    }
+
+    [Fact]
     public void WrongPairingCodeEndsTheTool()
     {
         using var tool = StartTool(_pairingCode[.._pairingCode.LastIndexOf('/')] + "/WRONG");

@@ -81,6 +81,29 @@ public class ProvisioningProcessTests
         Assert.Equal("0", KeyPort.Read(path).GetValueOrDefault("new_pin_required", "0"));
     }
 
+    [Fact]
+    public void SelfAttestedCredentialIsVerifiedWithItsOwnKey()
+    {
+        var path = KeyPort.Insert("a", "attestation=self");
+
+        var result = Enrol(path);
+
+        Assert.True(result.Credential.AttestationVerified);
+        Assert.Empty(result.Credential.AttestationCertificate);
+        Assert.True(result.PinChangeForced);
+    }
+
+    [Fact]
+    public void PinChangeTheKeyAcceptsButDoesNotReportIsNotTakenAsForced()
+    {
+        var path = KeyPort.Insert("a", "force_pin_change=ignored");
+
+        var result = Enrol(path);
+
+        Assert.False(result.PinChangeForced);
+        Assert.Contains("does not report it", result.Warning);
+    }
+
     [Theory]
     [InlineData("versions=U2F_V2")]
     [InlineData("options=up authnrCfg")]

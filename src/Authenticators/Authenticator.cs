@@ -289,8 +289,12 @@ public sealed class Authenticator : IDisposable
             if (!format.Equals("none", StringComparison.Ordinal))
             {
                 // A failed verification throws, so a returned result with AttestationVerified
-                // false always means "none" format.
-                AuthenticatorException.Check(NativeMethods.fido_cred_verify(cred), nameof(NativeMethods.fido_cred_verify));
+                // false always means "none" format. A self attestation has no certificate: its
+                // signature is checked with the credential's own key.
+                var self = NativeMethods.fido_cred_x5c_len(cred) == 0;
+                AuthenticatorException.Check(
+                    self ? NativeMethods.fido_cred_verify_self(cred) : NativeMethods.fido_cred_verify(cred),
+                    self ? nameof(NativeMethods.fido_cred_verify_self) : nameof(NativeMethods.fido_cred_verify));
                 attestationVerified = true;
             }
 

@@ -90,7 +90,7 @@ public sealed class ProvisioningHubClient : IAsyncDisposable
             _reset();
         });
         // Once Orca confirms it stored the credential, there is nothing left unconfirmed.
-        _connection.On<ProvisioningResult>(ReceiveCredentialStoredMethod, () => UnconfirmedResult = null);
+        _connection.On<ProvisioningResult>(ReceiveCredentialStoredMethod, _ => UnconfirmedResult = null);
         _connection.On<ValvavanErrorResponse>(ReceiveCancellationMethod, reason =>
         {
             Cancellation = reason;
@@ -309,7 +309,9 @@ public sealed class ProvisioningHubClient : IAsyncDisposable
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
             throw new ArgumentException($"'{server}' is not a valid server address.", nameof(server));
 
-        return new Uri(uri, HubPath).AbsoluteUri;
+        // The hub lies under the server's own path: that path ends in a slash and HubPath is
+        // taken relative to it.
+        return new Uri(new Uri(uri.AbsoluteUri.TrimEnd('/') + "/"), HubPath.TrimStart('/')).AbsoluteUri;
     }
 
     public async ValueTask DisposeAsync()

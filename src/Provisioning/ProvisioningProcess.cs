@@ -133,6 +133,7 @@ public static class ProvisioningProcess
                 var after = device.GetInfo();
                 if (!after.NewPinRequired)
                 {
+                    pinChangeForced = false;
                     pinWarning = "forceChangePin was accepted but the key does not report it,\n" +
                         "so the temporary PIN may stay valid until the user changes it manually.";
                     Warn(pinWarning);
@@ -140,6 +141,7 @@ public static class ProvisioningProcess
             }
             catch (AuthenticatorException e)
             {
+                pinChangeForced = false;
                 pinWarning = "forceChangePin was accepted but could not be verified: " + e.Message;
                 Warn(pinWarning);
             }

@@ -18,7 +18,7 @@ public sealed class ProvisioningResult
     /// </summary>
     public required string TemporaryPin { get; init; }
 
-    /// <summary>Whether authenticatorConfig accepted forceChangePin.</summary>
+    /// <summary>Whether authenticatorConfig accepted forceChangePin and the key then reported it.</summary>
     public required bool PinChangeForced { get; init; }
 
     /// <summary>

@@ -82,7 +82,9 @@ async Task Command(string line)
             await client.SendAsync("ReceiveReset");
             break;
         case "stored":
-            await client.SendAsync("ReceiveCredentialStored");
+            // Orca's confirmation carries the stored result; the stand-in keeps none, so it is null.
+            await client.SendAsync("ReceiveCredentialStored", (object?)null);
+            Console.WriteLine("stored: sent");
             break;
         case "cancel":
             await client.SendAsync("ReceiveCancellation", new ValvavanErrorResponse

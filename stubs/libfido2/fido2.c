@@ -13,7 +13,9 @@
  *    Fields and defaults: manufacturer, product, vendor and product_id (hex) for the list;
  *    versions (U2F_V2 FIDO_2_0 FIDO_2_1), options (rk up authnrCfg), aaguid (32 hex), firmware
  *    (hex), min_pin_length (4), pin (empty: none), retries (8), new_pin_required (0),
- *    credentials (0 of 25) and touch_timeout (30 seconds).
+ *    credentials (0 of 25), touch_timeout (30 seconds), attestation (x5c; self: signed with the
+ *    credential's own key, no certificate) and force_pin_change (kept; ignored: accepted, not
+ *    reported).
  *  - A call that needs the user's presence waits until a file named "touch" appears in the port
  *    (touch $FIDO_STUB_PORT/touch), and deletes it.
  *
@@ -34,6 +36,7 @@
 
 #include <openssl/evp.h>
 #include <openssl/core_names.h>
+#include <openssl/param_build.h>
 #include <openssl/rand.h>
 #include <openssl/sha.h>
 #include <openssl/x509.h>
@@ -535,7 +538,8 @@ int fido_dev_force_pin_change(fido_dev_t *dev, const char *pin)
 		return FIDO_ERR_PIN_REQUIRED;
 	if ((r = verify_pin(dev, &kf, pin)) != FIDO_OK)
 		return r;
-	set(&kf, "new_pin_required", "1");
+	if (strcmp(get(&kf, "force_pin_change", "kept"), "ignored") != 0)
+		set(&kf, "new_pin_required", "1");
 	return save(dev->path, &kf);
 }
 
@@ -653,11 +657,11 @@ static void make_attestation(void)
 	X509_free(cert);
 }
 
-/* ECDSA-SHA256 over authData | clientDataHash, DER encoded. */
-static int sign(const fido_cred_t *cred, unsigned char **sig, size_t *sig_len)
+/* ECDSA-SHA256 over authData | clientDataHash with the signer's key, DER encoded. */
+static int sign(const fido_cred_t *cred, EVP_PKEY *signer, unsigned char **sig, size_t *sig_len)
 {
 	EVP_MD_CTX *ctx = EVP_MD_CTX_new();
-	int ok = EVP_DigestSignInit(ctx, NULL, EVP_sha256(), NULL, attestation_key) == 1 &&
+	int ok = EVP_DigestSignInit(ctx, NULL, EVP_sha256(), NULL, signer) == 1 &&
 	    EVP_DigestSignUpdate(ctx, cred->authdata, cred->authdata_len) == 1 &&
 	    EVP_DigestSignUpdate(ctx, cred->cdh, sizeof(cred->cdh)) == 1 &&
 	    EVP_DigestSignFinal(ctx, NULL, sig_len) == 1 &&
@@ -740,9 +744,10 @@ static int make(fido_cred_t *cred, const keyfile_t *kf, bool uv)
 	    RAND_bytes(cred->id, sizeof(cred->id)) == 1;
 	BN_free(x);
 	BN_free(y);
-	EVP_PKEY_free(key);
-	if (!ok)
+	if (!ok) {
+		EVP_PKEY_free(key);
 		return FIDO_ERR_INTERNAL;
+	}
 	cred->pubkey_len = 64;
 	cred->id_len = 32;
 	if (aaguid(kf, cred->aaguid) == 0)
@@ -774,13 +779,18 @@ static int make(fido_cred_t *cred, const keyfile_t *kf, bool uv)
 	p += 32;
 	cred->authdata_len = (size_t)(p - cred->authdata);
 
+	bool self = strcmp(get(kf, "attestation", "x5c"), "self") == 0;
 	pthread_once(&attestation_once, make_attestation);
-	if (attestation_cert_len <= 0 || sign(cred, &cred->sig, &cred->sig_len) != FIDO_OK)
+	ok = attestation_cert_len > 0 && sign(cred, self ? key : attestation_key, &cred->sig, &cred->sig_len) == FIDO_OK;
+	EVP_PKEY_free(key);
+	if (!ok)
 		return FIDO_ERR_INTERNAL;
+	cred->fmt = "packed";
+	if (self)
+		return FIDO_OK;
 	cred->x5c = malloc((size_t)attestation_cert_len);
 	memcpy(cred->x5c, attestation_cert, (size_t)attestation_cert_len);
 	cred->x5c_len = (size_t)attestation_cert_len;
-	cred->fmt = "packed";
 	return FIDO_OK;
 }
 
@@ -818,7 +828,19 @@ int fido_dev_make_cred(fido_dev_t *dev, fido_cred_t *cred, const char *pin)
 	return FIDO_OK;
 }
 
-/* Checks the packed attestation signature with the x5c certificate's key. */
+/* Checks the packed attestation signature with the given key. */
+static int verify(const fido_cred_t *cred, EVP_PKEY *key)
+{
+	EVP_MD_CTX *ctx = EVP_MD_CTX_new();
+	int ok = EVP_DigestVerifyInit(ctx, NULL, EVP_sha256(), NULL, key) == 1 &&
+	    EVP_DigestVerifyUpdate(ctx, cred->authdata, cred->authdata_len) == 1 &&
+	    EVP_DigestVerifyUpdate(ctx, cred->cdh, sizeof(cred->cdh)) == 1 &&
+	    EVP_DigestVerifyFinal(ctx, cred->sig, cred->sig_len) == 1;
+	EVP_MD_CTX_free(ctx);
+	return ok ? FIDO_OK : FIDO_ERR_INVALID_SIG;
+}
+
+/* Basic attestation: the x5c certificate's key signed it. Without a certificate, an invalid argument. */
 int fido_cred_verify(const fido_cred_t *cred)
 {
 	const unsigned char *der = cred->x5c;
@@ -828,14 +850,35 @@ int fido_cred_verify(const fido_cred_t *cred)
 		return FIDO_ERR_INVALID_ARGUMENT;
 	if ((cert = d2i_X509(NULL, &der, (long)cred->x5c_len)) == NULL)
 		return FIDO_ERR_INVALID_ARGUMENT;
-	EVP_MD_CTX *ctx = EVP_MD_CTX_new();
-	int ok = EVP_DigestVerifyInit(ctx, NULL, EVP_sha256(), NULL, X509_get0_pubkey(cert)) == 1 &&
-	    EVP_DigestVerifyUpdate(ctx, cred->authdata, cred->authdata_len) == 1 &&
-	    EVP_DigestVerifyUpdate(ctx, cred->cdh, sizeof(cred->cdh)) == 1 &&
-	    EVP_DigestVerifyFinal(ctx, cred->sig, cred->sig_len) == 1;
-	EVP_MD_CTX_free(ctx);
+	int r = verify(cred, X509_get0_pubkey(cert));
 	X509_free(cert);
-	return ok ? FIDO_OK : FIDO_ERR_INVALID_SIG;
+	return r;
+}
+
+/* Self attestation: the credential's own key signed it, and there is no certificate. */
+int fido_cred_verify_self(const fido_cred_t *cred)
+{
+	unsigned char point[65] = { 0x04 };
+	OSSL_PARAM_BLD *bld = OSSL_PARAM_BLD_new();
+	OSSL_PARAM *params = NULL;
+	EVP_PKEY_CTX *ctx = EVP_PKEY_CTX_new_from_name(NULL, "EC", NULL);
+	EVP_PKEY *key = NULL;
+	int r = FIDO_ERR_INVALID_ARGUMENT;
+
+	if (cred->authdata == NULL || cred->sig == NULL || cred->x5c != NULL || cred->pubkey_len != 64)
+		goto out;
+	memcpy(point + 1, cred->pubkey, 64);
+	if (OSSL_PARAM_BLD_push_utf8_string(bld, OSSL_PKEY_PARAM_GROUP_NAME, "prime256v1", 0) == 1 &&
+	    OSSL_PARAM_BLD_push_octet_string(bld, OSSL_PKEY_PARAM_PUB_KEY, point, sizeof(point)) == 1 &&
+	    (params = OSSL_PARAM_BLD_to_param(bld)) != NULL && EVP_PKEY_fromdata_init(ctx) == 1 &&
+	    EVP_PKEY_fromdata(ctx, &key, EVP_PKEY_PUBLIC_KEY, params) == 1)
+		r = verify(cred, key);
+out:
+	EVP_PKEY_free(key);
+	EVP_PKEY_CTX_free(ctx);
+	OSSL_PARAM_free(params);
+	OSSL_PARAM_BLD_free(bld);
+	return r;
 }
 
 const unsigned char *fido_cred_id_ptr(const fido_cred_t *c) { return c->id_len ? c->id : NULL; }

@@ -150,6 +150,7 @@ static partial class NativeMethods
     [LibraryImport(Lib)] internal static partial int fido_cred_set_uv(IntPtr cred, FidoOption uv);
     [LibraryImport(Lib, EntryPoint = "fido_dev_make_cred", StringMarshalling = StringMarshalling.Utf8)] internal static partial int fido_dev_make_cred(IntPtr dev, IntPtr cred, string? pin);
     [LibraryImport(Lib)] internal static partial int fido_cred_verify(IntPtr cred);
+    [LibraryImport(Lib)] internal static partial int fido_cred_verify_self(IntPtr cred);
     /// <summary>
     /// Artifact pointers belong to cred, so copy the bytes out before fido_cred_free.
     /// </summary>
