@@ -46,7 +46,7 @@ public sealed class Authenticator : IDisposable
         var devices = NativeMethods.fido_dev_info_new((nuint)MaxDevices);
         if (devices == nint.Zero)
         {
-            throw new AuthenticatorException(-9, nameof(NativeMethods.fido_dev_info_new));
+            throw new AuthenticatorException(FidoErrorCodes.Internal, nameof(NativeMethods.fido_dev_info_new));
         }
 
         try
@@ -106,7 +106,7 @@ public sealed class Authenticator : IDisposable
         var dev = NativeMethods.fido_dev_new();
         if (dev == nint.Zero)
         {
-            throw new AuthenticatorException(-9, nameof(NativeMethods.fido_dev_new));
+            throw new AuthenticatorException(FidoErrorCodes.Internal, nameof(NativeMethods.fido_dev_new));
         }
 
         var error = NativeMethods.fido_dev_open(dev, path);
@@ -126,7 +126,7 @@ public sealed class Authenticator : IDisposable
         var cbor = NativeMethods.fido_cbor_info_new();
         if (cbor == nint.Zero)
         {
-            throw new AuthenticatorException(-9, nameof(NativeMethods.fido_cbor_info_new));
+            throw new AuthenticatorException(FidoErrorCodes.Internal, nameof(NativeMethods.fido_cbor_info_new));
         }
 
         try
@@ -243,7 +243,7 @@ public sealed class Authenticator : IDisposable
         var cred = NativeMethods.fido_cred_new();
         if (cred == nint.Zero)
         {
-            throw new AuthenticatorException(-9, nameof(NativeMethods.fido_cred_new));
+            throw new AuthenticatorException(FidoErrorCodes.Internal, nameof(NativeMethods.fido_cred_new));
         }
 
         try

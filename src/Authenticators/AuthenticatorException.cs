@@ -37,19 +37,19 @@ public sealed class AuthenticatorException : Exception
         // the library text.
         string? hint = code switch
         {
-            -9 => "internal error - on Windows this usually means the process is not elevated",
-            -2 => "the key stopped answering - it may have been unplugged",
-            39 => "the operation was denied by the authenticator",
-            40 => "no free slots for discoverable credentials on the key",
-            43 or 44 => "the authenticator does not support the requested option",
-            48 => "the key refused the operation - a reset is only accepted in the first seconds after it is plugged in",
-            49 => "wrong PIN",
-            50 => "PIN retries exhausted, the key must be reset",
-            52 => "too many wrong PIN attempts, re-insert the key",
-            53 => "no PIN is set on the authenticator",
-            54 => "the authenticator requires a PIN for this operation",
-            55 => "the PIN violates the authenticator policy (length/complexity)",
-            58 => "the user did not touch the key in time",
+            FidoErrorCodes.Internal => "internal error - on Windows this usually means the process is not elevated",
+            FidoErrorCodes.Rx => "the key stopped answering - it may have been unplugged",
+            FidoErrorCodes.OperationDenied => "the operation was denied by the authenticator",
+            FidoErrorCodes.KeyStoreFull => "no free slots for discoverable credentials on the key",
+            FidoErrorCodes.UnsupportedOption or FidoErrorCodes.InvalidOption => "the authenticator does not support the requested option",
+            FidoErrorCodes.NotAllowed => "the key refused the operation - a reset is only accepted in the first seconds after it is plugged in",
+            FidoErrorCodes.PinInvalid => "wrong PIN",
+            FidoErrorCodes.PinBlocked => "PIN retries exhausted, the key must be reset",
+            FidoErrorCodes.PinAuthBlocked => "too many wrong PIN attempts, re-insert the key",
+            FidoErrorCodes.PinNotSet => "no PIN is set on the authenticator",
+            FidoErrorCodes.PinRequired => "the authenticator requires a PIN for this operation",
+            FidoErrorCodes.PinPolicyViolation => "the PIN violates the authenticator policy (length/complexity)",
+            FidoErrorCodes.ActionTimeout => "the user did not touch the key in time",
             _ => null,
         };
 

@@ -26,7 +26,7 @@ public sealed class MakeCredentialRequest
     public required string UserDisplayName { get; init; }
 
     /// <summary>Defaults to ES256 (COSE -7).</summary>
-    public int CoseAlgorithm { get; init; } = -7;
+    public int CoseAlgorithm { get; init; } = CoseAlgorithms.Es256;
 
     /// <summary>
     /// Discoverable credential. Defaults to true.

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using EvvoTra.Authenticators;
+using EvvoTra.Authenticators.Interop;
 using EvvoTra.Communication.Contracts;
 using EvvoTra.Provisioning;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -220,17 +221,15 @@ public sealed class ProvisioningHubClient : IAsyncDisposable
     /// <summary>Orca's retry logic keys off the code, not the message.</summary>
     static string Classify(Exception exception) => exception switch
     {
-        TouchTimeoutException => "provisioning_touch_timeout",
-        // CTAP2_ERR_USER_ACTION_TIMEOUT
-        AuthenticatorException { Code: 0x3A } => "provisioning_touch_timeout",
-        // CTAP2_ERR_PIN_BLOCKED, CTAP2_ERR_PIN_AUTH_BLOCKED
-        AuthenticatorException { Code: 0x32 or 0x34 }
-            => "provisioning_key_locked",
-        AuthenticatorException => "unknown",
-        KeyNotPresentException => "provisioning_key_not_present",
-        ClientBusyException => "provisioning_client_busy",
-        UnusableAuthenticatorException => "provisioning_key_not_supported",
-        _ => "unknown",
+        TouchTimeoutException => ValvavanErrorCode.ProvisioningTouchTimeout,
+        AuthenticatorException { Code: FidoErrorCodes.ActionTimeout } => ValvavanErrorCode.ProvisioningTouchTimeout,
+        AuthenticatorException { Code: FidoErrorCodes.PinBlocked or FidoErrorCodes.PinAuthBlocked }
+            => ValvavanErrorCode.ProvisioningKeyLocked,
+        AuthenticatorException => ValvavanErrorCode.Unknown,
+        KeyNotPresentException => ValvavanErrorCode.ProvisioningKeyNotPresent,
+        ClientBusyException => ValvavanErrorCode.ProvisioningClientBusy,
+        UnusableAuthenticatorException => ValvavanErrorCode.ProvisioningKeyNotSupported,
+        _ => ValvavanErrorCode.Unknown,
     };
 
     // -- bookkeeping ------------------------------------------------------------

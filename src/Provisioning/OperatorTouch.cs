@@ -1,4 +1,5 @@
 using EvvoTra.Authenticators;
+using EvvoTra.Authenticators.Interop;
 
 namespace EvvoTra.Provisioning;
 
@@ -53,9 +54,9 @@ internal static class OperatorTouch
             cancellationToken.ThrowIfCancellationRequested();
             throw new TouchTimeoutException("The key was not touched in time.");
         }
-        catch (AuthenticatorException ex) when (ex.Code == 58)
+        catch (AuthenticatorException ex) when (ex.Code == FidoErrorCodes.ActionTimeout)
         {
-            // 0x3A - the key's own timer ran out.
+            // The key's own timer ran out.
             throw new TouchTimeoutException(ex.Message);
         }
     }
