@@ -43,7 +43,7 @@ public sealed class Authenticator : IDisposable
 
         // The same count must be passed to fido_dev_info_free below, or the list is not released
         // correctly.
-        var devices = NativeMethods.fido_dev_info_new((nuint)MaxDevices);
+        var devices = NativeMethods.fido_dev_info_new(MaxDevices);
         if (devices == nint.Zero)
         {
             throw new AuthenticatorException(FidoErrorCodes.Internal, nameof(NativeMethods.fido_dev_info_new));
@@ -52,7 +52,7 @@ public sealed class Authenticator : IDisposable
         try
         {
             AuthenticatorException.Check(
-                NativeMethods.fido_dev_info_manifest(devices, (nuint)MaxDevices, out var found),
+                NativeMethods.fido_dev_info_manifest(devices, MaxDevices, out var found),
                 nameof(NativeMethods.fido_dev_info_manifest));
 
             // found is at most MaxDevices, so the narrowing cast cannot overflow.
@@ -91,7 +91,7 @@ public sealed class Authenticator : IDisposable
         }
         finally
         {
-            NativeMethods.fido_dev_info_free(ref devices, (nuint)MaxDevices);
+            NativeMethods.fido_dev_info_free(ref devices, MaxDevices);
         }
     }
 
@@ -155,7 +155,7 @@ public sealed class Authenticator : IDisposable
                 }
             }
 
-            var info = new AuthenticatorInfo
+            return new AuthenticatorInfo
             {
                 Versions = StrArray(NativeMethods.fido_cbor_info_versions_ptr(cbor), NativeMethods.fido_cbor_info_versions_len(cbor)),
                 Extensions = StrArray(NativeMethods.fido_cbor_info_extensions_ptr(cbor), NativeMethods.fido_cbor_info_extensions_len(cbor)),
@@ -174,8 +174,6 @@ public sealed class Authenticator : IDisposable
                 NewPinRequired = NativeMethods.fido_cbor_info_new_pin_required(cbor),
                 PinRetries = pinPresence ? GetPinRetryCount() : null,
             };
-
-            return info;
         }
         finally
         {

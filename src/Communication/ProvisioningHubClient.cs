@@ -278,7 +278,7 @@ public sealed class ProvisioningHubClient : IAsyncDisposable
     {
         var credential = result.Credential;
 
-        var response = new CreateCredentialResponse
+        return new CreateCredentialResponse
         {
             CredentialId = credential.CredentialId,
             PublicKey = credential.CosePublicKey,
@@ -295,8 +295,6 @@ public sealed class ProvisioningHubClient : IAsyncDisposable
             PinChangeForced = result.PinChangeForced,
             Warning = result.Warning,
         };
-
-        return response;
     }
 
     static string BuildUrl(string server)
