@@ -248,13 +248,13 @@ public sealed class Authenticator : IDisposable
         {
             // The JSON itself is handed to libfido2, which hashes it; the same bytes are returned
             // so a verifier can recompute that hash.
-            var clientDataHash = request.ClientDataJson;
+            var clientDataJson = request.ClientDataJson;
 
             AuthenticatorException.Check(
                 NativeMethods.fido_cred_set_type(cred, request.CoseAlgorithm), nameof(NativeMethods.fido_cred_set_type));
 
             AuthenticatorException.Check(
-                NativeMethods.fido_cred_set_clientdata(cred, clientDataHash, (nuint)clientDataHash.Length),
+                NativeMethods.fido_cred_set_clientdata(cred, clientDataJson, (nuint)clientDataJson.Length),
                 nameof(NativeMethods.fido_cred_set_clientdata));
 
             AuthenticatorException.Check(
@@ -307,7 +307,7 @@ public sealed class Authenticator : IDisposable
                 Aaguid = Bytes(NativeMethods.fido_cred_aaguid_ptr(cred), NativeMethods.fido_cred_aaguid_len(cred)),
                 CredProtect = NativeMethods.fido_cred_prot(cred),
                 AttestationVerified = attestationVerified,
-                ClientDataJson = clientDataHash,
+                ClientDataJson = clientDataJson,
                 Request = request,
             };
         }

@@ -17,10 +17,10 @@ public sealed record PairingConnectionInfo(string Server, string Code)
 
     /// <returns>True for a non-empty address on both sides of the last separator,
     /// with an optional scheme and trailing slashes.</returns>
-    public static bool TryParse(string? value, out PairingConnectionInfo? line)
+    public static bool TryParse(string? value, out PairingConnectionInfo? pairing)
     {
         // Cleared first so every false return leaves the out value null.
-        line = null;
+        pairing = null;
         if (string.IsNullOrWhiteSpace(value))
             return false;
 
@@ -46,7 +46,7 @@ public sealed record PairingConnectionInfo(string Server, string Code)
         if (server.Length == 0 || code.Length == 0)
             return false;
 
-        line = new PairingConnectionInfo(server, code);
+        pairing = new PairingConnectionInfo(server, code);
         return true;
     }
 
